@@ -1,0 +1,6 @@
+namespace DatabaseLibrary
+{
+	public class ZephirDataTable : System.Data.DataTable
+	{
+	}
+}
