@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Abstractions;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -61,6 +62,25 @@ namespace Logik.Tests
 	{
 		public TestClient(HttpClient Client) : base(Client, new FileSystem(), new RetryPolicy(TimeSpan.FromMilliseconds(10)), new CircuitBreaker(TimeSpan.FromSeconds(30)))
 		{
+		}
+	}
+
+	/// <summary>
+	/// Lets the next Fehlschläge sends fail before they reach the network.
+	/// </summary>
+	internal class Störer : DelegatingHandler
+	{
+		public int Fehlschläge;
+
+		public Störer() : base(new HttpClientHandler())
+		{
+		}
+
+		protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage Anfrage, CancellationToken Token)
+		{
+			if (Fehlschläge-- > 0)
+				throw new HttpRequestException("gestört");
+			return await base.SendAsync(Anfrage, Token);
 		}
 	}
 
@@ -130,10 +150,15 @@ namespace Logik.Tests
 		{
 			using (var Server = new TestServer((Anfrage, Inhalt) => (200, Anfrage.ContentType + " " + Inhalt)))
 			{
-				var Client = new TestClient(HttpClientProvider.GetClient(Server.Url));
+				var Störer = new Störer();
+				var Client = new TestClient(new HttpClient(Störer));
 				Assert.Equal("application/json; charset=utf-8 {\"Name\":\"x\"}", await Client.PostObjektAlsJsonAsync(Server.Url, new Dto { Name = "x" }));
 
 				await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Client.PostObjektAlsJsonAsync(Server.Url, new Dto(), new CancellationToken(true)));
+
+				// The cancellation leaves the limits of the client as they were.
+				Störer.Fehlschläge = 2;
+				Assert.Equal(" ", await Client.GetStringAsync(Server.Url));
 			}
 		}
 
@@ -181,6 +206,17 @@ namespace Logik.Tests
 				Assert.Same(Benannt, HttpClientProvider.GetNamedClient(typeof(RestTests).FullName, Server.Url));
 				Assert.NotSame(Benannt, HttpClientProvider.GetNamedClient("anderer", Server.Url));
 				Assert.Equal(new Uri(Server.Url), Benannt.BaseAddress);
+				// Two threads that ask for a new name at once get the same client.
+				for (int Runde = 0; Runde < 100; Runde++)
+				{
+					var Start = new Barrier(2);
+					var Clients = await Task.WhenAll(Enumerable.Range(0, 2).Select(I => Task.Factory.StartNew(() =>
+					{
+						Start.SignalAndWait();
+						return HttpClientProvider.GetNamedClient("gleichzeitig" + Runde, Server.Url);
+					}, TaskCreationOptions.LongRunning)));
+					Assert.Same(Clients[0], Clients[1]);
+				}
 
 				Assert.Equal("ok", await new TestClient(Benannt).GetStringAsync("relativ"));
 				Trace.Listeners.Remove(Listener);

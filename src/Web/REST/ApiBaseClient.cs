@@ -149,25 +149,23 @@ namespace Logik.Web.REST
 				{
 					try
 					{
-						var response = await httpClient.PostAsync(URL, Inhalt, AbbruchToken);
+						// HttpClient disposes the content that it sends, so each attempt sends its own
+						// copy of the buffered body.
+						var kopie = new ByteArrayContent(await Inhalt.ReadAsByteArrayAsync());
+						foreach (var kopf in Inhalt.Headers)
+							kopie.Headers.TryAddWithoutValidation(kopf.Key, kopf.Value);
+						var response = await httpClient.PostAsync(URL, kopie, AbbruchToken);
 
 						return response;
 					}
 					catch (System.Threading.ThreadAbortException e)
 					{
-						// On cancellation both limits are set to 1. These are shared fields, so
-						// later calls on this client are affected until PostDateiAsync restores
-						// them.
 						abbruch = true;
-						wiederversuchRichtlinie.MaxWiederholungen = 1;
-						kreisBrecher.MaxWiederholungen = 1;
 						throw new OperationCanceledException(Sprachtools.Translate("Fehler beim Senden der Anfrage an {0}. {1}", URL, e.Message), e);
 					}
 					catch (OperationCanceledException e)
 					{
 						abbruch = true;
-						wiederversuchRichtlinie.MaxWiederholungen = 1;
-						kreisBrecher.MaxWiederholungen = 1;
 						throw new OperationCanceledException(Sprachtools.Translate("Fehler beim Senden der Anfrage an {0}. {1}", URL, e.Message), e);
 					}
 					catch (Exception e)
@@ -188,8 +186,8 @@ namespace Logik.Web.REST
 		{
 		  using (var formularDaten = new MultipartFormDataContent())
 		  {
-			// The file stream belongs to the multipart content and is disposed with it. Retries
-			// resend this same content.
+			// The file stream belongs to the multipart content and is disposed with it. Post
+			// sends a copy of its buffered body on each attempt.
 			var inhalt = new StreamContent(dateiSystem.File.OpenRead(DateiPfad));
 			formularDaten.Add(inhalt, "file", DateiName);
 
@@ -197,8 +195,8 @@ namespace Logik.Web.REST
 
 			AntwortAuswerten(response);
 
-			// Restores the defaults lowered by a cancelled Post. This is reached only when the
-			// Post did not throw.
+			// Sets both limits back to the default when the circuit breaker's differs from it.
+			// This is reached only when the Post did not throw.
 			if (kreisBrecher.MaxWiederholungen != RetryPolicy.MaxwiederholungenVorgabe)
 			{
 			   kreisBrecher.MaxWiederholungen = RetryPolicy.MaxwiederholungenVorgabe;

@@ -14,7 +14,7 @@ namespace Logik.Web.REST
 		private static HttpClient client = null;
 
 		/// <summary>
-		/// Plain Dictionary without locking; concurrent callers of GetNamedClient can corrupt it.
+		/// Named clients by (name, URI); GetNamedClient reads and adds under a lock on it.
 		/// </summary>
 		private static Dictionary<(string, string), HttpClient> namedClients = new Dictionary<(string, string), HttpClient>();
 		public static TimeSpan DnsResolverTimeout { get; set; } = TimeSpan.FromHours(1);
@@ -45,17 +45,20 @@ namespace Logik.Web.REST
 		public static HttpClient GetNamedClient(string Name, string URI)
 		{
 			// The key is name plus URI, so the same type with another server gets its own client.
-			if (namedClients.TryGetValue((Name, URI), out HttpClient Result))
-				return Result;
+			lock (namedClients)
+			{
+				if (namedClients.TryGetValue((Name, URI), out HttpClient Result))
+					return Result;
 
-			SetServicePointConfiguation(URI);
+				SetServicePointConfiguation(URI);
 
-			HttpClient NeuerNamedClient = new HttpClient(httpMessageHandler);
-			NeuerNamedClient.BaseAddress = new Uri(URI);
+				HttpClient NeuerNamedClient = new HttpClient(httpMessageHandler);
+				NeuerNamedClient.BaseAddress = new Uri(URI);
 
-			namedClients.Add((Name, URI), NeuerNamedClient);
+				namedClients.Add((Name, URI), NeuerNamedClient);
 
-			return NeuerNamedClient;
+				return NeuerNamedClient;
+			}
 		}
 		private static void SetServicePointConfiguation(string URI)
 		{
