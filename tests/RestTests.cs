@@ -206,6 +206,7 @@ namespace Logik.Tests
 				Assert.Same(Benannt, HttpClientProvider.GetNamedClient(typeof(RestTests).FullName, Server.Url));
 				Assert.NotSame(Benannt, HttpClientProvider.GetNamedClient("anderer", Server.Url));
 				Assert.Equal(new Uri(Server.Url), Benannt.BaseAddress);
+
 				// Two threads that ask for a new name at once get the same client.
 				for (int Runde = 0; Runde < 100; Runde++)
 				{
