@@ -49,12 +49,7 @@ namespace Logik.Web.REST
 					// With MaxWiederholungen 3 there are 4 calls and 3 delays before the last
 					// exception is rethrown.
 					if (Attempts > MaxWiederholungen)
-					{
-					   if(e is Exception)
-						  ExceptionDispatchInfo.Capture((Exception)e).Throw();
-					   else
-						  throw e;
-					}
+						ExceptionDispatchInfo.Capture(e).Throw();
 
 					await Task.Delay(Antwortintervall);
 

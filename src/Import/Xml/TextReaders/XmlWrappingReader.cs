@@ -59,7 +59,7 @@ namespace Logik.Import.Xml.TextReaders
 		protected override void Dispose(bool Disposing)
 		{
 			if (Disposing)
-				((System.IDisposable)reader).Dispose();
+				reader.Dispose();
 		}
 	}
 }
