@@ -154,9 +154,7 @@ namespace Logik.Web.REST
 						var kopie = new ByteArrayContent(await Inhalt.ReadAsByteArrayAsync());
 						foreach (var kopf in Inhalt.Headers)
 							kopie.Headers.TryAddWithoutValidation(kopf.Key, kopf.Value);
-						var response = await httpClient.PostAsync(URL, kopie, AbbruchToken);
-
-						return response;
+						return await httpClient.PostAsync(URL, kopie, AbbruchToken);
 					}
 					catch (System.Threading.ThreadAbortException e)
 					{

@@ -28,15 +28,12 @@ namespace Logik.Web.REST
 			// The first gap is measured from the start of the call, so a first attempt that is
 			// slower than resetTimeout opens the circuit at once.
 			DateTimeOffset ZeitpunktLetzterFehlversuch = DateTimeOffset.UtcNow;
-			T Result;
 
 			while (true)
 			{
 				try
 				{
-					Result = await Action();
-
-					break;
+					return await Action();
 				}
 				catch(OperationCanceledException e)
 			    {
@@ -70,8 +67,6 @@ namespace Logik.Web.REST
 					}
 				}
 			}
-
-			return Result;
 		}
 	}
 
