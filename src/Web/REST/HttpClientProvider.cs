@@ -31,7 +31,7 @@ namespace Logik.Web.REST
 
 		public static HttpClient GetClient(string URI)
 		{
-			SetServicePointConfiguation(URI);
+			SetServicePointConfiguration(URI);
 
 		   // The shared client has no BaseAddress, so callers must pass absolute URLs.
 		   return client;
@@ -50,7 +50,7 @@ namespace Logik.Web.REST
 				if (namedClients.TryGetValue((Name, URI), out HttpClient Result))
 					return Result;
 
-				SetServicePointConfiguation(URI);
+				SetServicePointConfiguration(URI);
 
 				HttpClient NeuerNamedClient = new HttpClient(httpMessageHandler);
 				NeuerNamedClient.BaseAddress = new Uri(URI);
@@ -60,7 +60,7 @@ namespace Logik.Web.REST
 				return NeuerNamedClient;
 			}
 		}
-		private static void SetServicePointConfiguation(string URI)
+		private static void SetServicePointConfiguration(string URI)
 		{
 			ServicePoint ServicePoint = ServicePointManager.FindServicePoint(new Uri(URI));
 
